@@ -2,6 +2,7 @@
 // as BepInEx does, then calls the game's patched methods in the game's order.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using CrossZoneZombieSupply;
 using HarmonyLib;
@@ -42,13 +43,15 @@ ConstDef.All["zombie_caretaker_picking_up_time"] = new ConstDef { StringValue = 
 // BepInEx creates the plug-in; Unity calls its Awake by name.
 typeof(Plugin).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Plugin(), null);
 
+int Logs(WgoData chest) => chest.Inventory.Data.GetTotalCountInInventory("log", null, false);
 int carried = zombie.CaretakerPortableItem == null ? 0 : zombie.CaretakerPortableItem.Count;
-Console.WriteLine($"Zone A takes the job for {order.Item.Count} logs: {zoneA.CanDeliveryOrderBeTakenOnExecution(order, carried)}");
+Console.WriteLine($"Job for {order.Item.Count} logs, zone A's chests hold {zoneA.MultiInventoryWgoDatas.Sum(Logs)}: "
+    + $"zone A takes it: {zoneA.CanDeliveryOrderBeTakenOnExecution(order, carried)}");
 caretaker.Method("CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp").GetValue();
 Console.WriteLine($"Caretaker sent to chest {chests[caretaker.Property("CaretakerCurrentTarget").GetValue<WgoData>()]}");
 for (float time = 0; time < 1.5f; time += 0.5f)
     caretaker.Method("CaretakerTryPickUpFromInventory", 0.5f).GetValue();
 Console.WriteLine($"Caretaker carries {zombie.CaretakerPortableItem?.Count ?? 0} logs, state {zombie.CaretakerState}");
 foreach (var chest in chests)
-    Console.WriteLine($"Chest {chest.Value} holds {chest.Key.Inventory.Data.GetTotalCountInInventory("log", null, false)} logs");
+    Console.WriteLine($"Chest {chest.Value} holds {Logs(chest.Key)} logs");
 Console.WriteLine($"The building outside any zone sees {building.GetCraftableMultiInventory(false).inventoryList.Count} inventories");
